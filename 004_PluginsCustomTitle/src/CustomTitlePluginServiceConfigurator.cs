@@ -1,0 +1,26 @@
+using Finkit.ManicTime.Shared.Plugins.ServiceProviders.Manager;
+using ManicTime;
+using ManicTime.Client.Tracker.EventTracking.Publishers.ApplicationTracking;
+using Microsoft.Extensions.DependencyInjection;
+
+namespace Plugins.CustomTitle;
+
+public class CustomTitlePluginServiceConfigurator : IServiceConfigurator
+{
+    private readonly PluginContext _pluginContext;
+
+    public CustomTitlePluginServiceConfigurator(PluginContext pluginContext)
+    {
+        _pluginContext = pluginContext;
+    }
+
+    public void ConfigureServices(IServiceCollection services)
+    {
+        var jumpListRecentFileRetriever = new JumpListRecentFileRetriever();
+        services.AddSingleton(jumpListRecentFileRetriever);
+
+        var customTitleRetreiver = new CustomTitleRetreiver(_pluginContext.AssemblyDir, _pluginContext.ContentDir, jumpListRecentFileRetriever);
+        services.AddSingleton(customTitleRetreiver);
+        services.AddSingleton<IDocumentRetreiver>(customTitleRetreiver);
+    }
+}
