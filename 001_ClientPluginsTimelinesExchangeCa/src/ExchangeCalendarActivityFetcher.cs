@@ -12,7 +12,7 @@ using Finkit.ManicTime.Shared.AppSettings;
 using Finkit.ManicTime.Shared.ManicTimeGrammar;
 using Finkit.ManicTime.Shared.Time;
 using ManicTime.Office365Calendar;
-using ManicTime.Office365Calendar.Model;
+using ManicTime.Office365Calendar.Models;
 
 namespace ClientPlugins.Timelines.ExchangeCalendar
 {

@@ -1,4 +1,4 @@
-using Oblatix.ManicTime.Shared.Plugins;
+using Finkit.ManicTime.Shared.Plugins;
 
 namespace ClientPlugins.Timelines.GoogleCalendar;
 

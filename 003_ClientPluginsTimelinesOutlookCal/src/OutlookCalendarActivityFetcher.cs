@@ -1,12 +1,12 @@
-using Oblatix.ManicTime.Client.Plugins;
-using Oblatix.ManicTime.Plugins;
-using Oblatix.ManicTime.Plugins.Activities;
-using Oblatix.ManicTime.Plugins.Timelines;
-using Oblatix.ManicTime.Common;
-using Oblatix.ManicTime.Shared.AppSettings;
-using Oblatix.ManicTime.Shared.DayStartShifting;
-using Oblatix.ManicTime.Shared.ManicTimeGrammar;
-using Oblatix.ManicTime.Shared.Time;
+using Finkit.ManicTime.Client.Plugins;
+using Finkit.ManicTime.Plugins;
+using Finkit.ManicTime.Plugins.Activities;
+using Finkit.ManicTime.Plugins.Timelines;
+using Finkit.ManicTime.Common;
+using Finkit.ManicTime.Shared.AppSettings;
+using Finkit.ManicTime.Shared.DayStartShifting;
+using Finkit.ManicTime.Shared.ManicTimeGrammar;
+using Finkit.ManicTime.Shared.Time;
 
 namespace ClientPlugins.Timelines.OutlookCalendar
 {
@@ -35,8 +35,8 @@ namespace ClientPlugins.Timelines.OutlookCalendar
                 var activities = OutlookCalendarImporter.GetEvents(
                     olCalTimeline.OutlookCalendars,
                     olCalTimeline.UseCategories,
-                    () => _timelineEntityFactory.Create<Oblatix.ManicTime.Plugins.Groups.Group>(olCalTimeline),
-                    () => _timelineEntityFactory.Create<Oblatix.ManicTime.Plugins.Activities.Activity>(olCalTimeline),
+                    () => _timelineEntityFactory.Create<Finkit.ManicTime.Plugins.Groups.Group>(olCalTimeline),
+                    () => _timelineEntityFactory.Create<Finkit.ManicTime.Plugins.Activities.Activity>(olCalTimeline),
                     WindowsDayStartShiftHelper.AsStartDateTime(date, dayStartShift),
                     WindowsDayStartShiftHelper.AsEndDateTime(date, dayStartShift),
                     dayStartShift);

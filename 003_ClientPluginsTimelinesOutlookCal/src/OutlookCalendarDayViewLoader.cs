@@ -1,13 +1,13 @@
-using Oblatix.ManicTime.Client.Views.DayView;
-using Oblatix.ManicTime.Plugins.Timelines;
-using Oblatix.ManicTime.Shared.Helpers;
-using Oblatix.ManicTime.Shared.Logging;
-using Oblatix.ManicTime.Common;
-using Oblatix.ManicTime.Plugins;
-using Oblatix.ManicTime.Plugins.Activities;
-using Oblatix.ManicTime.Plugins.Folders;
-using Oblatix.ManicTime.Shared.AppSettings;
-using Oblatix.ManicTime.Shared.DayStartShifting;
+using Finkit.ManicTime.Client.Views.DayView;
+using Finkit.ManicTime.Plugins.Timelines;
+using Finkit.ManicTime.Shared.Helpers;
+using Finkit.ManicTime.Shared.Logging;
+using Finkit.ManicTime.Common;
+using Finkit.ManicTime.Plugins;
+using Finkit.ManicTime.Plugins.Activities;
+using Finkit.ManicTime.Plugins.Folders;
+using Finkit.ManicTime.Shared.AppSettings;
+using Finkit.ManicTime.Shared.DayStartShifting;
 
 namespace ClientPlugins.Timelines.OutlookCalendar
 {
@@ -39,7 +39,7 @@ namespace ClientPlugins.Timelines.OutlookCalendar
                             onLoadComplete(new[] { otherTimeline }.ToDictionary(a => a,
                                 _ => new DayViewLoadResult(OutlookCalendarImporter.GetEvents(
                                     olCalTimeline.OutlookCalendars, olCalTimeline.UseCategories,
-                                    () => _timelineEntityFactory.Create<Oblatix.ManicTime.Plugins.Groups.Group>(olCalTimeline),
+                                    () => _timelineEntityFactory.Create<Finkit.ManicTime.Plugins.Groups.Group>(olCalTimeline),
                                     () => _timelineEntityFactory.Create<Activity>(olCalTimeline), fromLocalTime,
                                     toLocalTime, _globalAppSettings.GetSnapshot().GetDayStartShift()), new Folder[] { },
                                     null)), null);
