@@ -1,0 +1,7 @@
+namespace Plugins.CustomTitle
+{
+    public static class Constants
+    {
+        public const string LocalRulesFileName = "CustomTitleRules.txt";
+    }
+}
