@@ -51,7 +51,9 @@ namespace ClientPlugins.Timelines.ExchangeCalendar
                         var calEvents = LoadExchangeCalendarEvents(appSession, timeline, timecellsRange);
                         if (calEvents.Any())
                         {
-                            var ocEvent = calEvents.First();
+                            var activities = new List<Activity>();
+                            foreach (var ocEvent in calEvents)
+                            {
                             Group group = timelineEntityFactory.Create<Group>(timeline);
                             Activity activity = timelineEntityFactory.Create<Activity>(timeline);
                             group.Caption = ocEvent.Outlook.Subject;
@@ -62,8 +64,9 @@ namespace ClientPlugins.Timelines.ExchangeCalendar
                             group.Save();
                             activity.CascadeDefaultGroups(new [] { group.Guid });
                             activity.Save();
-                            Activity[] activities = new []{activity};
-                            timelineResults[timeline] = new DayViewLoadResult(activities, new Folder[0], null);
+                            activities.Add(activity);
+                            }
+                            timelineResults[timeline] = new DayViewLoadResult(activities.ToArray(), new Folder[0], null);
                         }
                     }
                     onLoadComplete(timelineResults, null);
