@@ -172,6 +172,10 @@ public static class ExchangeCalendarImporter
                     continue;
                 }
             }
+            else if (calendarItem.End.ToLocalTime() <= from || calendarItem.Start.ToLocalTime() >= to)
+            {
+                continue;
+            }
 
             var activity = getNewActivity();
 
