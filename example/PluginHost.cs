@@ -30,6 +30,7 @@ public sealed class PluginHost : IDisposable
 {
     public static readonly Assembly[] PluginAssemblies =
     {
+        typeof(ClientPlugins.Timelines.ExchangeCalendar.ExchangeCalendarPlugin).Assembly,
         typeof(Plugins.CustomTitle.CustomTitlePlugin).Assembly,
     };
 

@@ -1,3 +1,11 @@
+using ClientPlugins.Timelines.ExchangeCalendar;
+using ClientPlugins.Timelines.ExchangeCalendar.Wizard;
+using Example;
+using Finkit.ManicTime.Client.ActivityTimelines;
+using Finkit.ManicTime.Plugins;
+using Finkit.ManicTime.Plugins.Activities;
+using Finkit.ManicTime.Plugins.Timelines;
+using Microsoft.Extensions.DependencyInjection;
 using Plugins.CustomTitle;
 
 namespace Tests;
@@ -11,5 +19,20 @@ public class RegistrationTests
         using var host = dir.Load();
 
         Assert.Contains(host.DocumentRetrievers, r => r is CustomTitleRetreiver);
+
+        var exchange = AssertSourceType<ExchangeCalendarTimeline, ExchangeCalendarDayViewLoader, ExchangeCalendarActivityFetcher, AddExchangeCalendarSourceTimelineViewModel>(
+            host, ExchangeCalendarLoaderPluginConstants.SourceTypeName);
+        Assert.IsType<SingleGroupActivity>(host.Services.GetRequiredService<ITimelineEntityFactory>().Create<Activity>(exchange));
+    }
+
+    /// <summary>The source type and its timeline type are registered, and the host finds the timeline factory, loader, fetcher and wizard page by the source type's name.</summary>
+    private static TTimeline AssertSourceType<TTimeline, TLoader, TFetcher, TWizard>(PluginHost host, string sourceTypeName)
+    {
+        Assert.Contains(host.Registry.SourceTypes, s => s.Name == sourceTypeName);
+        Assert.Contains(host.Registry.TimelineTypes, t => t.TypeName == sourceTypeName);
+        Assert.IsType<TLoader>(host.Registry.GetDayViewLoader(sourceTypeName));
+        Assert.IsType<TFetcher>(host.Registry.GetActivityFetcher(sourceTypeName));
+        Assert.IsType<TWizard>(host.Registry.GetAddTimelineViewModelFactory(sourceTypeName)());
+        return Assert.IsType<TTimeline>(host.Services.GetRequiredService<ITimelineFactory>().Create(sourceTypeName, ""));
     }
 }

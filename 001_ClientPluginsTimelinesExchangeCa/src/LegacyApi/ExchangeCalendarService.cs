@@ -13,7 +13,7 @@ public class ExchangeCalendarService
     {
         var address =
             new Uri(
-                "https://outlook.office365.com/EWS/Exchange.asmx");
+                Environment.GetEnvironmentVariable("EXCHANGE_EWS_URL") ?? "https://outlook.office365.com/EWS/Exchange.asmx");
 
         var binding = new BasicHttpBinding();
         binding.Security.Mode = BasicHttpSecurityMode.Transport;

@@ -19,6 +19,8 @@ namespace ClientPlugins.Timelines.ExchangeCalendar.Wizard
 {
   public class AddExchangeCalendarSourceTimelineViewModel : WizardModel<TimelineEditorWizardState>
   {
+    public const string INCLUDE_ALLEVENTS = "include_all_events";
+    public const string INCLUDE_ALLDAYEVENTS = "include_all_day_events";
     private readonly ITimelineFactory timelineFactory;
     private readonly Office365Authentication office365Authentication;
     private readonly Office365Credentials office365Credentials;
