@@ -31,6 +31,7 @@ public sealed class PluginHost : IDisposable
     public static readonly Assembly[] PluginAssemblies =
     {
         typeof(ClientPlugins.Timelines.ExchangeCalendar.ExchangeCalendarPlugin).Assembly,
+        typeof(ClientPlugins.Timelines.GoogleCalendar.GoogleCalendarPlugin).Assembly,
         typeof(Plugins.CustomTitle.CustomTitlePlugin).Assembly,
     };
 

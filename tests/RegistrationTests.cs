@@ -1,5 +1,7 @@
 using ClientPlugins.Timelines.ExchangeCalendar;
 using ClientPlugins.Timelines.ExchangeCalendar.Wizard;
+using ClientPlugins.Timelines.GoogleCalendar;
+using ClientPlugins.Timelines.GoogleCalendar.Wizard;
 using Example;
 using Finkit.ManicTime.Client.ActivityTimelines;
 using Finkit.ManicTime.Plugins;
@@ -23,6 +25,8 @@ public class RegistrationTests
         var exchange = AssertSourceType<ExchangeCalendarTimeline, ExchangeCalendarDayViewLoader, ExchangeCalendarActivityFetcher, AddExchangeCalendarSourceTimelineViewModel>(
             host, ExchangeCalendarLoaderPluginConstants.SourceTypeName);
         Assert.IsType<SingleGroupActivity>(host.Services.GetRequiredService<ITimelineEntityFactory>().Create<Activity>(exchange));
+        AssertSourceType<GoogleCalendarTimeline, GoogleCalendarDayViewLoader, GoogleCalendarActivityFetcher, AddGoogleCalendarTimelineViewModel>(
+            host, GoogleCalendarPlugin.SourceTypeName);
     }
 
     /// <summary>The source type and its timeline type are registered, and the host finds the timeline factory, loader, fetcher and wizard page by the source type's name.</summary>

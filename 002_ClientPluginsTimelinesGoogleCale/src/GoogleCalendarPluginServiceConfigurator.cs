@@ -19,5 +19,7 @@ public class GoogleCalendarPluginServiceConfigurator : IServiceConfigurator
         services.AddSingleton<GoogleCalendarImporter>();
         services.AddSingleton<GoogleCalendarActivityFetcher>();
         services.AddSingleton<GoogleCalendarDayViewLoader>();
+
+        services.AddTransient<Wizard.AddGoogleCalendarTimelineViewModel>();
     }
 }

@@ -88,7 +88,8 @@ namespace ClientPlugins.Timelines.GoogleCalendar
             var calendarService = new CalendarService(new Google.Apis.Services.BaseClientService.Initializer
             {
                 HttpClientInitializer = credentials,
-                ApplicationName = Strings.Get(27025)
+                ApplicationName = Strings.Get(27025),
+                BaseUri = Environment.GetEnvironmentVariable("GOOGLE_CALENDAR_API_URL")
             });
             return calendarService;
         }
