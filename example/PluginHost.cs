@@ -32,6 +32,7 @@ public sealed class PluginHost : IDisposable
     {
         typeof(ClientPlugins.Timelines.ExchangeCalendar.ExchangeCalendarPlugin).Assembly,
         typeof(ClientPlugins.Timelines.GoogleCalendar.GoogleCalendarPlugin).Assembly,
+        typeof(ClientPlugins.Timelines.OutlookCalendar.OutlookCalendarPlugin).Assembly,
         typeof(Plugins.CustomTitle.CustomTitlePlugin).Assembly,
     };
 

@@ -2,6 +2,8 @@ using ClientPlugins.Timelines.ExchangeCalendar;
 using ClientPlugins.Timelines.ExchangeCalendar.Wizard;
 using ClientPlugins.Timelines.GoogleCalendar;
 using ClientPlugins.Timelines.GoogleCalendar.Wizard;
+using ClientPlugins.Timelines.OutlookCalendar;
+using ClientPlugins.Timelines.OutlookCalendar.Wizard;
 using Example;
 using Finkit.ManicTime.Client.ActivityTimelines;
 using Finkit.ManicTime.Plugins;
@@ -27,6 +29,8 @@ public class RegistrationTests
         Assert.IsType<SingleGroupActivity>(host.Services.GetRequiredService<ITimelineEntityFactory>().Create<Activity>(exchange));
         AssertSourceType<GoogleCalendarTimeline, GoogleCalendarDayViewLoader, GoogleCalendarActivityFetcher, AddGoogleCalendarTimelineViewModel>(
             host, GoogleCalendarPlugin.SourceTypeName);
+        AssertSourceType<OutlookCalendarTimeline, OutlookCalendarDayViewLoader, OutlookCalendarActivityFetcher, AddOutlookCalendarSourceTimelineViewModel>(
+            host, OutlookCalendarPlugin.SourceTypeName);
     }
 
     /// <summary>The source type and its timeline type are registered, and the host finds the timeline factory, loader, fetcher and wizard page by the source type's name.</summary>

@@ -1,6 +1,10 @@
+using ClientPlugins.Timelines.OutlookCalendar.Wizard;
+using Finkit.ManicTime.Client;
+using Finkit.ManicTime.Client.Plugins;
 using Finkit.ManicTime.Plugins.Activities;
 using Finkit.ManicTime.Plugins.Timelines;
 using Finkit.ManicTime.Shared.Plugins;
+using Finkit.ManicTime.Shared.Plugins.ServiceProviders.Manager;
 using ManicTime;
 using Microsoft.Extensions.DependencyInjection;
 using System.Collections.Concurrent;
@@ -14,6 +18,43 @@ public class OutlookCalendarPlugin
 
     public const string SourceTypeName = $"ManicTime/{nameof(OutlookCalendar)}";
     public const string TimelineTypeName = $"ManicTime/{nameof(OutlookCalendar)}";
+
+    public OutlookCalendarPlugin(
+        ITranslator translator,
+        ITimelineTypeRegistry timelineTypeRegistry,
+        ISourceTypeRegistry sourceTypeRegistry,
+        PluginContext pluginContext,
+        OutlookCalendarDayViewLoader loader,
+        Func<AddOutlookCalendarSourceTimelineViewModel> createAddOutlookCalendarSourceTimelineViewModel,
+        OutlookCalendarActivityFetcher outlookCalendarActivityFetcher)
+    {
+        var timelineType = new TimelineType(
+                pluginContext.Spec,
+                TimelineTypeName,
+                () => translator.GetTranslation(NamePropKey))
+            .WithAllowMultipleInstances();
+
+        timelineTypeRegistry.RegisterTimelineFactory(SourceTypeName, () =>
+        {
+            return new OutlookCalendarTimeline(
+                timelineType,
+                NamePropKey,
+                nameof(OutlookCalendar),
+                timeline => timeline.TimelineType.GetDefaultDisplayName());
+        });
+
+        timelineTypeRegistry.RegisterTimeline(timelineType);
+
+        sourceTypeRegistry.RegisterSourceType(new SourceType(
+            SourceTypeName,
+            () => translator.GetTranslation(NamePropKey)));
+
+        sourceTypeRegistry.RegisterDayViewLoader(SourceTypeName, loader);
+
+        sourceTypeRegistry.RegisterAddTimelineViewModelFactory(SourceTypeName, createAddOutlookCalendarSourceTimelineViewModel);
+
+        sourceTypeRegistry.RegisterActivityFetcher(SourceTypeName, outlookCalendarActivityFetcher);
+    }
 }
 
 public class OutlookCalendarPluginServiceConfigurator : IServiceConfigurator
@@ -22,6 +63,7 @@ public class OutlookCalendarPluginServiceConfigurator : IServiceConfigurator
     {
         services.AddSingleton<OutlookCalendarDayViewLoader>();
         services.AddSingleton<OutlookCalendarActivityFetcher>();
+        services.AddTransient<AddOutlookCalendarSourceTimelineViewModel>();
     }
 }
 
