@@ -22,7 +22,7 @@ public class GoogleCalendarTests
         var timeline = (GoogleCalendarTimeline)host.Services.GetRequiredService<ITimelineFactory>().Create("GoogleCalendar", "");
         timeline.CalendarsToShow = calendarsToShow;
         new FileDataStore(dir.ContentDir("ClientPlugins.Timelines.GoogleCalendar"), true)
-            .StoreAsync(timeline.TimelineKey, new TokenResponse { AccessToken = accessToken, ExpiresInSeconds = 3600, Issued = DateTime.Now, IssuedUtc = DateTime.UtcNow })
+            .StoreAsync(timeline.TimelineKey, new TokenResponse { AccessToken = accessToken, ExpiresInSeconds = 3600, IssuedUtc = DateTime.UtcNow })
             .Wait();
         return timeline;
     }
