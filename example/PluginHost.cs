@@ -28,7 +28,7 @@ public record HostOptions(string SettingsFile, string DataDir, string ContentDir
 /// </summary>
 public sealed class PluginHost : IDisposable
 {
-    public static readonly Assembly[] PluginAssemblies =
+    private static readonly Assembly[] PluginAssemblies =
     {
         typeof(ClientPlugins.Timelines.ExchangeCalendar.ExchangeCalendarPlugin).Assembly,
         typeof(ClientPlugins.Timelines.GoogleCalendar.GoogleCalendarPlugin).Assembly,

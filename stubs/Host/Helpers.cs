@@ -202,18 +202,12 @@ namespace Finkit.ManicTime.Common.Localization
 
 namespace Finkit.ManicTime.Client.Timelines.Messaging
 {
-    /// <summary>Saves timelines in the client program; this stand-in keeps them in memory.</summary>
+    /// <summary>Saves timelines in the client program's store; this stand-in has none and gives the timeline back with a new timestamp, as saved.</summary>
     public class TimelinesMessageClient
     {
-        private readonly Dictionary<string, Timeline> _savedTimelines = new();
-
         public Task<Timeline> SaveTimeline(Timeline timeline, CancellationToken cancellationToken)
         {
-            lock (_savedTimelines)
-            {
-                timeline.Timestamp = DateTime.UtcNow.Ticks;
-                _savedTimelines[timeline.TimelineKey] = timeline;
-            }
+            timeline.Timestamp = DateTime.UtcNow.Ticks;
             return Task.FromResult(timeline);
         }
     }

@@ -21,8 +21,7 @@ namespace ManicTime.Client.Tracker.EventTracking.Publishers.ApplicationTracking
 
     public enum DocumentCacheOption
     {
-        None,
-        PerWindow
+        None
     }
 
     /// <summary>How the tracker uses a document retriever: the lower its call order, the sooner it is asked.</summary>
