@@ -1,3 +1,4 @@
+// Part of the calendar server stand-in (for the remote calendar services the plug-ins call); see CalendarServer.cs.
 using System.Globalization;
 using System.Xml.Linq;
 

@@ -1,3 +1,4 @@
+// Part of the calendar server stand-in (for the remote calendar services the plug-ins call); see CalendarServer.cs.
 namespace CalendarServer;
 
 /// <summary>The Google Calendar API routes that the Google calendar client calls, under /calendar/v3.</summary>

@@ -1,3 +1,4 @@
+// Part of the calendar server stand-in (for the remote calendar services the plug-ins call); see CalendarServer.cs.
 namespace CalendarServer;
 
 /// <summary>The Microsoft Graph routes that the Office 365 calendar client calls, under /v1.0.</summary>
