@@ -1,10 +1,14 @@
 using System.Reflection;
 using System.Text.Json;
+using ClientPlugins.Timelines.ExchangeCalendar;
 using Finkit.ManicTime.Client;
 using Finkit.ManicTime.Client.Plugins;
+using Finkit.ManicTime.Plugins;
 using Finkit.ManicTime.Plugins.Activities;
+using Finkit.ManicTime.Plugins.Groups;
 using Finkit.ManicTime.Plugins.Timelines;
 using Finkit.ManicTime.Shared.AppSettings;
+using Finkit.ManicTime.Shared.DayStartShifting;
 using Finkit.ManicTime.Shared.ManicTimeGrammar;
 using Finkit.ManicTime.Shared.Plugins;
 using Finkit.ManicTime.Shared.Plugins.ServiceProviders.Manager;
@@ -24,7 +28,7 @@ public record HostOptions(string SettingsFile, string DataDir, string ContentDir
 
 /// <summary>
 /// Does the client program's part: loads the plug-ins into one container, as the client does,
-/// and drives what the client drives (day view, report, window titles).
+/// and drives what the client drives (day view, report, Exchange calendar import, window titles).
 /// </summary>
 public sealed class PluginHost : IDisposable
 {
@@ -93,7 +97,7 @@ public sealed class PluginHost : IDisposable
         var timeline = services.GetRequiredService<ITimelineFactory>().Create(description.SourceTypeName, description.SourceAddress ?? "");
         timeline.TimelineKey = description.TimelineKey ?? timeline.TimelineKey;
         foreach (var property in description.Properties ?? new Dictionary<string, JsonElement>())
-            timeline.Properties[property.Key] = property.Value;
+            timeline.Properties[property.Key] = property.Value.ValueKind == JsonValueKind.String ? property.Value.GetString() : property.Value;
         return timeline;
     }
 
@@ -119,6 +123,19 @@ public sealed class PluginHost : IDisposable
         var fetcher = Registry.GetActivityFetcher(timeline.SourceTypeName)
             ?? throw new InvalidOperationException($"No activity fetcher is registered for '{timeline.SourceTypeName}'.");
         return fetcher.Enumerate(timeline, firstDay.DayNumber, lastDay.DayNumber, null, DefaultNodeBehavior.Expanded);
+    }
+
+    /// <summary>Imports the Exchange calendar timeline's events of the range through the plug-in's importer, signed in with the timeline's Office 365 credentials where it has an access token.</summary>
+    public Activity[] ImportExchangeCalendar(Timeline timeline, DateTime from, DateTime to)
+    {
+        var exchangeTimeline = (ExchangeCalendarTimeline)timeline;
+        if (exchangeTimeline.AccessToken != null)
+            services.GetRequiredService<Office365Credentials>().SetGlobalCredentialsFromTimelineOptions(exchangeTimeline);
+        var entities = services.GetRequiredService<ITimelineEntityFactory>();
+        return ExchangeCalendarImporter.GetEvents(exchangeTimeline, () => entities.Create<Group>(timeline), () => entities.Create<Activity>(timeline), from, to,
+            services.GetRequiredService<Office365CalendarService>(),
+            password => password, // the client's password protection is not here: the host stand-in keeps timeline passwords as they are given
+            AppSettings.GetSnapshot().GetDayStartShift());
     }
 
     /// <summary>The document that the first document retriever to name one gives for the application's window.</summary>

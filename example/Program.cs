@@ -41,6 +41,9 @@ try
         case "report" when arguments.Count == 4:
             Print(host.Report(host.CreateTimeline(arguments[1]), DateOnly.FromDateTime(ParseDay(arguments[2])), DateOnly.FromDateTime(ParseDay(arguments[3]))));
             return 0;
+        case "import" when arguments.Count == 4:
+            Print(host.ImportExchangeCalendar(host.CreateTimeline(arguments[1]), ParseDay(arguments[2]), ParseDay(arguments[3])));
+            return 0;
         case "titles" when arguments.Count == 1:
             string line;
             while ((line = Console.ReadLine()) != null)
@@ -56,7 +59,7 @@ try
             }
             return 0;
         default:
-            Console.Error.WriteLine("usage: example [dayview <timeline file> <from> <to> | report <timeline file> <first day> <last day> | titles] [--settings <file>] [--data <dir>] [--content <dir>] [--assemblies <dir>]");
+            Console.Error.WriteLine("usage: example [dayview <timeline file> <from> <to> | report <timeline file> <first day> <last day> | import <timeline file> <from> <to> | titles] [--settings <file>] [--data <dir>] [--content <dir>] [--assemblies <dir>]");
             return 2;
     }
 }

@@ -1,9 +1,7 @@
 using ClientPlugins.Timelines.ExchangeCalendar;
 using ClientPlugins.Timelines.ExchangeCalendar.Wizard;
 using Example;
-using Finkit.ManicTime.Plugins;
 using Finkit.ManicTime.Plugins.Activities;
-using Finkit.ManicTime.Plugins.Groups;
 using Finkit.ManicTime.Plugins.Timelines;
 using ManicTime.Office365Calendar.Models;
 using Microsoft.Extensions.DependencyInjection;
@@ -30,15 +28,6 @@ public class ExchangeCalendarTests
         activities.Select(a => $"{a.StartTime.UtcDateTime:dd HH:mm}-{a.EndTime.UtcDateTime:dd HH:mm} {a.DisplayName} [{a.Group?.DisplayName}]").ToArray();
 
     private static string[] DescribeSorted(IEnumerable<Activity> activities) => Describe(activities).Order().ToArray();
-
-    private static Activity[] Import(PluginHost host, ExchangeCalendarTimeline timeline)
-    {
-        if (timeline.AccessToken != null)
-            host.Services.GetRequiredService<Office365Credentials>().SetGlobalCredentialsFromTimelineOptions(timeline);
-        var entities = host.Services.GetRequiredService<ITimelineEntityFactory>();
-        return ExchangeCalendarImporter.GetEvents(timeline, () => entities.Create<Group>(timeline), () => entities.Create<Activity>(timeline),
-            December1, December2, host.Services.GetRequiredService<Office365CalendarService>(), encrypted => "sample-password", TimeSpan.Zero);
-    }
 
     [Fact]
     public void Day_view_shows_every_event_of_the_selected_calendars_and_ends_in_an_error_for_a_refused_token()
@@ -96,7 +85,7 @@ public class ExchangeCalendarTests
         using var dir = new TestHostDir();
         using var host = dir.Load();
         var timeline = Timeline(host, null);
-        timeline.Properties["ManicTime:Timeline:TimelinePassword"] = "encrypted";
+        timeline.Properties["ManicTime:Timeline:TimelinePassword"] = "sample-password";
         timeline.Properties["ManicTime:Timeline:ExchangeWebUrl"] = "user@example.com";
 
         Assert.Equal(new[]
@@ -104,7 +93,7 @@ public class ExchangeCalendarTests
             "01 00:00-01 02:00 Offsite (location: Lodge) [Calendar]", "01 00:00-02 00:00 Conference [Calendar]",
             "01 09:00-01 10:00 Planning (location: Room 1) (tags: Project) [Calendar]", "01 11:00-01 11:30 Vendor call [Calendar]",
             "01 14:00-01 14:30 Team sync (location: Room 2) [Calendar]"
-        }, DescribeSorted(Import(host, timeline)));
+        }, DescribeSorted(host.ImportExchangeCalendar(timeline, December1, December2)));
     }
 
     [Fact]
@@ -113,7 +102,7 @@ public class ExchangeCalendarTests
         using var dir = new TestHostDir();
         using var host = dir.Load();
 
-        var activities = Import(host, Timeline(host, CalendarServerFixture.AccessToken, "work", "personal"));
+        var activities = host.ImportExchangeCalendar(Timeline(host, CalendarServerFixture.AccessToken, "work", "personal"), December1, December2);
 
         Assert.Equal(new[]
         {
@@ -121,7 +110,7 @@ public class ExchangeCalendarTests
             "01 09:00-01 10:00 Planning (location: Room 1) (tags: Project) [Work]", "01 11:00-01 11:30 Vendor call [Work]",
             "01 14:00-01 14:30 Team sync (location: Room 2) [Work]", "01 16:00-01 17:00 Dentist [Personal]"
         }, DescribeSorted(activities));
-        Assert.All(Import(host, Timeline(host, CalendarServerFixture.AccessToken)), a => Assert.Equal("Calendar", a.Group.DisplayName));
+        Assert.All(host.ImportExchangeCalendar(Timeline(host, CalendarServerFixture.AccessToken), December1, December2), a => Assert.Equal("Calendar", a.Group.DisplayName));
     }
 
     [Fact]
@@ -131,11 +120,11 @@ public class ExchangeCalendarTests
         using var host = dir.Load();
         var timeline = Timeline(host, null);
 
-        Assert.Equal("Cant get user credentials!", Assert.Throws<Exception>(() => Import(host, timeline)).Message);
+        Assert.Equal("Cant get user credentials!", Assert.Throws<Exception>(() => host.ImportExchangeCalendar(timeline, December1, December2)).Message);
 
-        timeline.Properties["ManicTime:Timeline:TimelinePassword"] = "encrypted";
+        timeline.Properties["ManicTime:Timeline:TimelinePassword"] = "sample-password";
         timeline.Properties["ManicTime:Timeline:ExchangeWebUrl"] = "someone@example.com";
-        Assert.ThrowsAny<Exception>(() => Import(host, timeline));
+        Assert.ThrowsAny<Exception>(() => host.ImportExchangeCalendar(timeline, December1, December2));
 
         var item = new CalendarItem
         {
