@@ -1,5 +1,6 @@
 using System.Runtime.CompilerServices;
 using CalendarServer;
+using Finkit.ManicTime.Plugins.Activities;
 using Microsoft.AspNetCore.Builder;
 
 namespace Tests;
@@ -8,6 +9,8 @@ namespace Tests;
 public sealed class CalendarServerFixture : IAsyncLifetime
 {
     public const string AccessToken = "sample-access-token";
+    public static readonly DateTime December1 = new(2026, 12, 1);
+    public static readonly DateTime December2 = new(2026, 12, 2);
 
     private WebApplication server;
 
@@ -30,6 +33,10 @@ public sealed class CalendarServerFixture : IAsyncLifetime
     }
 
     public async Task DisposeAsync() => await server.DisposeAsync();
+
+    /// <summary>Each activity as "day hh:mm-day hh:mm name [group]", in UTC.</summary>
+    public static string[] Describe(IEnumerable<Activity> activities) =>
+        activities.Select(a => $"{a.StartTime.UtcDateTime:dd HH:mm}-{a.EndTime.UtcDateTime:dd HH:mm} {a.DisplayName} [{a.Group?.DisplayName}]").ToArray();
 }
 
 [CollectionDefinition(Name)]

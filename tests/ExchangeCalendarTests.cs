@@ -5,15 +5,13 @@ using Finkit.ManicTime.Plugins.Activities;
 using Finkit.ManicTime.Plugins.Timelines;
 using ManicTime.Office365Calendar.Models;
 using Microsoft.Extensions.DependencyInjection;
+using static Tests.CalendarServerFixture;
 
 namespace Tests;
 
 [Collection(CalendarServerCollection.Name)]
 public class ExchangeCalendarTests
 {
-    private static readonly DateTime December1 = new(2026, 12, 1);
-    private static readonly DateTime December2 = new(2026, 12, 2);
-
     private static ExchangeCalendarTimeline Timeline(PluginHost host, string accessToken, params string[] selectedCalendars)
     {
         var timeline = (ExchangeCalendarTimeline)host.Services.GetRequiredService<ITimelineFactory>().Create("ExchangeCalendar", "");
@@ -23,9 +21,6 @@ public class ExchangeCalendarTests
         timeline.SelectedCalendars = selectedCalendars;
         return timeline;
     }
-
-    private static string[] Describe(IEnumerable<Activity> activities) =>
-        activities.Select(a => $"{a.StartTime.UtcDateTime:dd HH:mm}-{a.EndTime.UtcDateTime:dd HH:mm} {a.DisplayName} [{a.Group?.DisplayName}]").ToArray();
 
     private static string[] DescribeSorted(IEnumerable<Activity> activities) => Describe(activities).Order().ToArray();
 

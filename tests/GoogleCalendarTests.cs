@@ -7,15 +7,13 @@ using Finkit.ManicTime.Plugins.Timelines;
 using Google.Apis.Auth.OAuth2.Responses;
 using Google.Apis.Util.Store;
 using Microsoft.Extensions.DependencyInjection;
+using static Tests.CalendarServerFixture;
 
 namespace Tests;
 
 [Collection(CalendarServerCollection.Name)]
 public class GoogleCalendarTests
 {
-    private static readonly DateTime December1 = new(2026, 12, 1);
-    private static readonly DateTime December2 = new(2026, 12, 2);
-
     /// <summary>A Google timeline whose key has a finished sign-in with the access token in the plug-in's data store.</summary>
     private static GoogleCalendarTimeline Timeline(TestHostDir dir, PluginHost host, string accessToken, params string[] calendarsToShow)
     {
@@ -26,9 +24,6 @@ public class GoogleCalendarTests
             .Wait();
         return timeline;
     }
-
-    private static string[] Describe(IEnumerable<Activity> activities) =>
-        activities.Select(a => $"{a.StartTime.UtcDateTime:dd HH:mm}-{a.EndTime.UtcDateTime:dd HH:mm} {a.DisplayName} [{a.Group?.DisplayName}]").ToArray();
 
     [Fact]
     public void Day_view_shows_the_timed_events_of_the_calendars_to_show_and_ends_in_an_error_for_a_refused_token()
