@@ -66,12 +66,15 @@ public class ExchangeCalendarTests
 
         Assert.Equal(new[] { "02 09:00-02 10:00  [Future unanswered]" }, Describe(host.Report(timeline, future, future)));
 
+        var december1 = DateOnly.FromDateTime(December1);
         timeline.Properties[AddExchangeCalendarSourceTimelineViewModel.INCLUDE_ALLEVENTS] = true;
-        Assert.DoesNotContain("01 00:00-02 00:00  [Conference]", Describe(host.Report(timeline, DateOnly.FromDateTime(December1), DateOnly.FromDateTime(December1))));
+        Assert.Equal(new[] { "01 09:00-01 10:00  [Planning]", "30 22:00-01 02:00  [Offsite]" }, Describe(host.Report(timeline, december1, december1)));
 
-        timeline.Properties.Remove(AddExchangeCalendarSourceTimelineViewModel.INCLUDE_ALLEVENTS);
+        var withAllDay = new[] { "01 00:00-02 00:00  [Conference]", "01 09:00-01 10:00  [Planning]", "30 22:00-01 02:00  [Offsite]" };
         timeline.Properties[AddExchangeCalendarSourceTimelineViewModel.INCLUDE_ALLDAYEVENTS] = true;
-        Assert.Equal(new[] { "01 00:00-02 00:00  [Conference]" }, Describe(host.Report(timeline, DateOnly.FromDateTime(December1), DateOnly.FromDateTime(December1))));
+        Assert.Equal(withAllDay, Describe(host.Report(timeline, december1, december1)));
+        timeline.Properties.Remove(AddExchangeCalendarSourceTimelineViewModel.INCLUDE_ALLEVENTS);
+        Assert.Equal(withAllDay, Describe(host.Report(timeline, december1, december1)));
     }
 
     [Fact]

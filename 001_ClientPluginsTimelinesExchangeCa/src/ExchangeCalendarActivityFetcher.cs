@@ -52,10 +52,8 @@ namespace ClientPlugins.Timelines.ExchangeCalendar
 
             var calEvents = LoadExchangeCalendarEvents(appSession, timeline, ExchangeCalendarHelper.GetFullTimecellRange(dayStart, startDate, endDate));
             
-            if (evenDatesProp)
+            if (evenDatesProp && !allDayDatesProp)
                 calEvents = calEvents.Where(c => !c.HasAllDayEvents);
-            if(allDayDatesProp)
-                calEvents = calEvents.Where(c => c.HasAllDayEvents);
             
             calEvents = calEvents.OrderByDescending(a => a.EndTime);
            
