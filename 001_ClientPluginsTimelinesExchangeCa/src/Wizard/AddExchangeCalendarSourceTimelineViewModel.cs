@@ -213,7 +213,7 @@ namespace ClientPlugins.Timelines.ExchangeCalendar.Wizard
       if (this.State.EditedTimeline != null)
       {
         ExchangeCalendarTimeline editedTimeline = (ExchangeCalendarTimeline) this.State.EditedTimeline;
-        this.Title = !string.IsNullOrEmpty(this.State.EditedTimeline.DisplayName) ? this.State.EditedTimeline.DisplayName : Translation.Current["New Text Log"];
+        this.Title = !string.IsNullOrEmpty(this.State.EditedTimeline.DisplayName) ? this.State.EditedTimeline.DisplayName : Translation.Current["New Exchange Calendar"];
         this.UpdateInterval = this.State.EditedTimeline.UpdateInterval.TotalSeconds.ToString((IFormatProvider) CultureInfo.InvariantCulture);
         if (editedTimeline.AccessToken != null)
           this.office365Credentials.SetGlobalCredentialsFromTimelineOptions(editedTimeline);
@@ -329,10 +329,11 @@ namespace ClientPlugins.Timelines.ExchangeCalendar.Wizard
 
     protected override void OnCancel()
     {
-      if (this.cts == null)
+      CancellationTokenSource cts = this.cts;
+      if (cts == null)
         return;
-      this.cts.Cancel();
-      this.cts.Dispose();
+      cts.Cancel();
+      cts.Dispose();
       this.OnCloseRequested(MessageButtons.Cancel);
     }
 
