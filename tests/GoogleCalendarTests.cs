@@ -33,8 +33,11 @@ public class GoogleCalendarTests
 
         var activities = host.LoadDayView(Timeline(dir, host, CalendarServerFixture.AccessToken, "work"), December1, December2);
 
-        Assert.Equal(new[] { "01 09:00-01 10:00 Planning (Room 1) [Work]", "01 11:00-01 11:30 Vendor call [Work]", "01 14:00-01 14:30 Team sync (Room 2) [Work]" },
-            Describe(activities.OrderBy(a => a.StartTime)));
+        Assert.Equal(new[]
+        {
+            "01 00:00-01 02:00 Offsite (Lodge) [Work]", "01 09:00-01 10:00 Planning (Room 1) [Work]", "01 11:00-01 11:30 Vendor call [Work]",
+            "01 14:00-01 14:30 Team sync (Room 2) [Work]"
+        }, Describe(activities.OrderBy(a => a.StartTime)));
         Assert.ThrowsAny<Exception>(() => host.LoadDayView(Timeline(dir, host, "refused-token", "work"), December1, December2));
     }
 
@@ -49,12 +52,13 @@ public class GoogleCalendarTests
         Assert.Equal(new[]
         {
             "02 13:00-02 14:00 Unanswered [Work]", "02 10:00-02 11:00 Review (Room 3) [Work]",
-            "01 14:00-01 14:30 Team sync (Room 2) [Work]", "01 11:00-01 11:30 Vendor call [Work]", "01 09:00-01 10:00 Planning (Room 1) [Work]"
+            "01 14:00-01 14:30 Team sync (Room 2) [Work]", "01 11:00-01 11:30 Vendor call [Work]", "01 09:00-01 10:00 Planning (Room 1) [Work]",
+            "01 00:00-01 02:00 Offsite (Lodge) [Work]"
         }, Describe(activities));
     }
 
     [Fact]
-    public void Importer_leaves_out_all_day_events_and_those_that_cross_the_first_or_last_day_start()
+    public void Importer_leaves_out_all_day_events_and_those_after_the_last_day_start_and_clips_those_that_cross_the_first()
     {
         using var dir = new TestHostDir();
         using var host = dir.Load();
@@ -66,7 +70,8 @@ public class GoogleCalendarTests
 
         Assert.Equal(new[]
         {
-            "01 09:00-01 10:00 Planning (Room 1) [Work]", "01 11:00-01 11:30 Vendor call [Work]", "01 14:00-01 14:30 Team sync (Room 2) [Work]", "01 16:00-01 17:00 Dentist [Personal]"
+            "01 00:00-01 02:00 Offsite (Lodge) [Work]", "01 09:00-01 10:00 Planning (Room 1) [Work]", "01 11:00-01 11:30 Vendor call [Work]",
+            "01 14:00-01 14:30 Team sync (Room 2) [Work]", "01 16:00-01 17:00 Dentist [Personal]"
         }, Describe(activities.OrderBy(a => a.StartTime)));
     }
 }

@@ -33,8 +33,8 @@ public class GoogleCalendarImporter
                 var dayStartShift = globalAppSettings.GetSnapshot().GetDayStartShift();
                 return eventGroup.CalendarEvents
                     .Where(calendarEvent => !calendarEvent.IsAllDay
-                        && DateTimeHelper.FromUnshiftedDateTime(calendarEvent.StartTime.DateTime) > from.AsStartDate(dayStartShift)
-                        && DateTimeHelper.FromUnshiftedDateTime(calendarEvent.EndTime.DateTime) < to.AsStartDate(dayStartShift))
+                        && DateTimeHelper.FromUnshiftedDateTime(calendarEvent.EndTime.DateTime) > from.AsStartDate(dayStartShift)
+                        && DateTimeHelper.FromUnshiftedDateTime(calendarEvent.StartTime.DateTime) < to.AsStartDate(dayStartShift))
                     .Select(calendarEvent =>
                     {
                         var activity = createActivity();
