@@ -146,7 +146,14 @@ namespace ClientPlugins.Timelines.GoogleCalendar.Wizard
 			if (!isNewTimeline)
 			{
 				Title = !string.IsNullOrEmpty(State.EditedTimeline.DisplayName) ? State.EditedTimeline.DisplayName : Translation.Current["GoogleCalendarPlugin"];
-				await GetCalendars();
+				try
+				{
+					await GetCalendars();
+				}
+				catch (Exception ex)
+				{
+					Error = ex;
+				}
 			}
 
 			AuthorizeCommand.CanExecute = isNewTimeline;
@@ -154,6 +161,7 @@ namespace ClientPlugins.Timelines.GoogleCalendar.Wizard
 
 		private async void Authorize()
 		{
+			Error = null;
 			try
 			{
 				ShowCancelButton = true;
@@ -242,7 +250,7 @@ namespace ClientPlugins.Timelines.GoogleCalendar.Wizard
 			googleTimeline.DisplayName = !string.IsNullOrEmpty(Title) ? Title : Translation.Current["GoogleCalendar"];
 			googleTimeline.UpdateInterval = TimeSpan.FromMinutes(5);
 
-			var selectedCalendars = CalendarList.Where(e => e.IsChecked).ToArray();
+			var selectedCalendars = (CalendarList ?? new GoogleCalendarListItem[0]).Where(e => e.IsChecked).ToArray();
 			if (!selectedCalendars.Any())
 			{
 				Error = new ArgumentException("GoogleCalendarSourceMayNotBeNull");
