@@ -55,7 +55,7 @@ public class CustomTitleTests
         Directory.CreateDirectory(dir.ContentDir(Plugin));
         File.WriteAllText(rulesFile,
             "notepad\t^(.*) - Notepad$\n" +
-            "browser\t^(.+?) - (.+) - Browser$\t\t\t^(.+?) - (.+) - Browser$\t\t$1\t$2\n");
+            "browser\t^(.+?) - (.+) - Browser$\t^(.+?) - (.+) - Browser$\t$2\t$1\n");
         File.WriteAllText(dir.Options.SettingsFile, "{\"CustomTitle.Enabled\": true}");
         using var host = dir.Load();
 
@@ -65,7 +65,7 @@ public class CustomTitleTests
         Assert.Equal(("example.org", "News"), (document.DocumentGroupName, document.DocumentName));
         Assert.Null(host.GetDocument(Window("calc", "Calculator")));
 
-        File.WriteAllText(rulesFile, "notepad\t^(.*) - Notepad$\t\t\t^(.*) - Notepad$\t\tdoc-$1\n");
+        File.WriteAllText(rulesFile, "notepad\t^(.*) - Notepad$\t^(.*) - Notepad$\t\tdoc-$1\n");
         var deadline = DateTime.UtcNow.AddSeconds(10);
         for (var i = 0; host.GetDocument(Window("notepad", $"{i}.txt - Notepad"))?.DocumentName != $"doc-{i}.txt"; i++)
         {
@@ -85,8 +85,8 @@ public class CustomTitleTests
         File.WriteAllText(Path.Combine(localDir, Constants.LocalRulesFileName),
             "---app\t^(.*)$\n" +
             "app without tab\n" +
-            "app\t^Mail: (.*)$\t\t\t\t\t\tmail $1\n" +
-            "app\t^(Draft)?(.*) - App$\t\t\t^(.*?) - (.*) - App$\n");
+            "app\t^Mail: (.*)$\t\tmail $1\n" +
+            "app\t^(Draft)?(.*) - App$\t^(.*?) - (.*) - App$\n");
         File.WriteAllText(Path.Combine(commonDir, Constants.LocalRulesFileName),
             "app\t^(.*)$\n" +
             "tool\t^(.*) - Tool$\n");
