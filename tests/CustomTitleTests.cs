@@ -1,3 +1,4 @@
+using System.Reflection;
 using ManicTime.Client.Tracker.PlatformCommon;
 using Microsoft.Extensions.DependencyInjection;
 using Plugins.CustomTitle;
@@ -72,6 +73,21 @@ public class CustomTitleTests
             Assert.True(DateTime.UtcNow < deadline, "the edit of the rules file was not picked up");
             Thread.Sleep(50);
         }
+
+        // An edit while a retriever is being disposed, under its lock, does not deadlock its watcher and it (a retriever of its own: a deadlocked one never ends).
+        var retriever = new CustomTitleRetreiver(dir.Root, dir.ContentDir(Plugin), new JumpListRecentFileRetriever());
+        retriever.GetDocument(Window("notepad", "report.txt - Notepad"));
+        var retrieverLock = typeof(CustomTitleRetreiver).GetField("lockObject", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(retriever);
+        var disposing = Task.Run(() =>
+        {
+            lock (retrieverLock)
+            {
+                File.WriteAllText(rulesFile, "notepad\t^(.*)$\n");
+                Thread.Sleep(500);
+                retriever.Dispose();
+            }
+        });
+        Assert.True(disposing.Wait(TimeSpan.FromSeconds(10)), "disposing the retriever deadlocked with its rules file watcher");
     }
 
     [Fact]

@@ -101,16 +101,20 @@ namespace Plugins.CustomTitle
 
   private void FileWatcherOnEvent(object sender, FileSystemEventArgs e)
   {
+   bool changed = false;
    lock (_syncRoot)
    {
     if (_mainFileWatcher != null)
     {
      if (string.Compare(e.FullPath, _path, StringComparison.Ordinal) == 0)
      {
-      TriggerChanged();
+      changed = true;
      }
     }
    }
+   // Outside the lock: the listener takes its own lock, and its owner may hold that one while it stops this watcher.
+   if (changed)
+    TriggerChanged();
   }
 
   private void FileWatcherParentOnEvent(object sender, RenamedEventArgs e)
