@@ -162,6 +162,7 @@ namespace ClientPlugins.Timelines.OutlookCalendar
             Marshal.ReleaseComObject(item);
             item = InvokeMember(restrictedItems, "GetNext", BindingFlags.InvokeMethod, null);
           }
+          Marshal.ReleaseComObject(restrictedItems);
           Marshal.ReleaseComObject(items);
           Marshal.ReleaseComObject(folder);
         }
