@@ -49,7 +49,7 @@ public class CustomTitleTests
     }
 
     [Fact]
-    public void GetDocument_gives_the_document_of_the_rules_and_follows_edits_of_the_rules_file()
+    public async Task GetDocument_gives_the_document_of_the_rules_and_follows_edits_of_the_rules_file()
     {
         using var dir = new TestHostDir();
         var rulesFile = Path.Combine(dir.ContentDir(Plugin), Constants.LocalRulesFileName);
@@ -87,7 +87,7 @@ public class CustomTitleTests
                 retriever.Dispose();
             }
         });
-        Assert.True(disposing.Wait(TimeSpan.FromSeconds(10)), "disposing the retriever deadlocked with its rules file watcher");
+        Assert.True(await Task.WhenAny(disposing, Task.Delay(TimeSpan.FromSeconds(10))) == disposing, "disposing the retriever deadlocked with its rules file watcher");
     }
 
     [Fact]
