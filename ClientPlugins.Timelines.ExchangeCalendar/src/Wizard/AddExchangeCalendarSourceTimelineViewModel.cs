@@ -118,7 +118,7 @@ namespace ClientPlugins.Timelines.ExchangeCalendar.Wizard
       }
       set
       {
-        if (object.Equals((object) this.error, (object) value))
+        if (object.Equals(this.error, value))
           return;
         this.error = value;
         this.OnPropertyChanged(nameof (Error));
@@ -200,7 +200,7 @@ namespace ClientPlugins.Timelines.ExchangeCalendar.Wizard
       this.UpdateInterval = "60";
       this.HelpTopic = WebTopics.HelpAddExchangeTimeline;
       this.IsAuthSuccess = false;
-      this.TestConnectionCommand = new DelegateCommand((Action) (() => this.TestConnectionAsync()))
+      this.TestConnectionCommand = new DelegateCommand(() => this.TestConnectionAsync())
       {
         CanExecute = true
       };
@@ -214,7 +214,7 @@ namespace ClientPlugins.Timelines.ExchangeCalendar.Wizard
       {
         ExchangeCalendarTimeline editedTimeline = (ExchangeCalendarTimeline) this.State.EditedTimeline;
         this.Title = !string.IsNullOrEmpty(this.State.EditedTimeline.DisplayName) ? this.State.EditedTimeline.DisplayName : Translation.Current["New Exchange Calendar"];
-        this.UpdateInterval = this.State.EditedTimeline.UpdateInterval.TotalSeconds.ToString((IFormatProvider) CultureInfo.InvariantCulture);
+        this.UpdateInterval = this.State.EditedTimeline.UpdateInterval.TotalSeconds.ToString(CultureInfo.InvariantCulture);
         if (editedTimeline.AccessToken != null)
           this.office365Credentials.SetGlobalCredentialsFromTimelineOptions(editedTimeline);
         this.signInAutomatically = true;
@@ -225,7 +225,7 @@ namespace ClientPlugins.Timelines.ExchangeCalendar.Wizard
 
     private async void TestConnectionAsync()
     {
-      this.Error = (Exception) null;
+      this.Error = null;
       this.ConnectionStatusVisible = false;
       this.NoCalendarsSelectedMessageVisible = false;
       try
@@ -243,14 +243,14 @@ namespace ClientPlugins.Timelines.ExchangeCalendar.Wizard
         ApplicationLog.WriteError(ex);
         this.ConnectionStatusVisible = true;
         this.CalendarListVisible = false;
-        ((DispatcherObject) Application.Current).Dispatcher.Invoke<bool>(new Func<bool>(this.TestConnectionCommandCanExecute));
+        Application.Current.Dispatcher.Invoke<bool>(this.TestConnectionCommandCanExecute);
         this.IsAuthSuccess = false;
       }
       finally
       {
         this.ShowCancelButton = false;
         this.IsRefreshing = false;
-        this.cts = (CancellationTokenSource) null;
+        this.cts = null;
       }
     }
 
@@ -259,17 +259,17 @@ namespace ClientPlugins.Timelines.ExchangeCalendar.Wizard
       ExchangeCalendarTimeline timeline = (ExchangeCalendarTimeline) this.State.EditedTimeline;
       this.CalendarList = await this.calendarGetter.GetCalendarViewModelItems();
       if (timeline != null && timeline.SelectedCalendars != null)
-        this.CalendarList.Each<Office365CalendarViewModelItem>((Action<Office365CalendarViewModelItem>) (x =>
+        this.CalendarList.Each<Office365CalendarViewModelItem>(x =>
         {
-          if (((IEnumerable<string>) timeline.SelectedCalendars).Contains<string>(x.Id))
+          if (timeline.SelectedCalendars.Contains<string>(x.Id))
             x.IsChecked = true;
-        }));
+        });
       this.CalendarListVisible = true;
     }
 
     private int SelectedColor()
     {
-      return this.State.EditedTimeline != null ? ((ExchangeCalendarTimeline) this.State.EditedTimeline).Color : ColorHelper.RgbValuesToColor((byte) 66, (byte) 134, (byte) 244);
+      return this.State.EditedTimeline != null ? ((ExchangeCalendarTimeline) this.State.EditedTimeline).Color : ColorHelper.RgbValuesToColor(66, 134, 244);
     }
 
     private bool UpdateTimelineData()
@@ -295,17 +295,17 @@ namespace ClientPlugins.Timelines.ExchangeCalendar.Wizard
         editedTimeline.AccessToken = this.office365Credentials.AccessToken;
         editedTimeline.ValidUntilUtc = SharedDateTimeHelper.FormatIso8601(this.office365Credentials.ValidUntilUtc);
         if (this.office365Credentials.SerializedTokenCache != null)
-          editedTimeline.SerializedTokenCache = ((IEnumerable<byte>) this.office365Credentials.SerializedTokenCache).Select<byte, int>((Func<byte, int>) (a => (int) a)).ToArray<int>();
+          editedTimeline.SerializedTokenCache = this.office365Credentials.SerializedTokenCache.Select<byte, int>(a => a).ToArray<int>();
         editedTimeline.SourceAddress = "";
-        Office365CalendarViewModelItem[] cal = ((IEnumerable<Office365CalendarViewModelItem>) this.CalendarList).Where<Office365CalendarViewModelItem>((Func<Office365CalendarViewModelItem, bool>) (a => a.IsChecked)).ToArray<Office365CalendarViewModelItem>();
-        if (!((IEnumerable<Office365CalendarViewModelItem>) cal).Any<Office365CalendarViewModelItem>())
+        Office365CalendarViewModelItem[] cal = this.CalendarList.Where<Office365CalendarViewModelItem>(a => a.IsChecked).ToArray<Office365CalendarViewModelItem>();
+        if (!cal.Any<Office365CalendarViewModelItem>())
         {
           this.NoCalendarsSelectedMessageVisible = true;
           ViewHelper.ShowMessage(Application.Current.MainWindow, Translation.Current["You need to select at least one calendar!"], Translation.Current["Timelines"], MessageButtons.Ok);
           return false;
         }
         this.NoCalendarsSelectedMessageVisible = false;
-        editedTimeline.SelectedCalendars = ((IEnumerable<Office365CalendarViewModelItem>) cal).Select<Office365CalendarViewModelItem, string>((Func<Office365CalendarViewModelItem, string>) (a => a.Id)).ToArray<string>();
+        editedTimeline.SelectedCalendars = cal.Select<Office365CalendarViewModelItem, string>(a => a.Id).ToArray<string>();
         if (this.State.EditedTimeline != null)
           this.State.UpdateTimeline(editedTimeline);
         else
@@ -322,7 +322,7 @@ namespace ClientPlugins.Timelines.ExchangeCalendar.Wizard
 
     public override WizardModel<TimelineEditorWizardState> GetNextPage()
     {
-      return (WizardModel<TimelineEditorWizardState>) null;
+      return null;
     }
 
     public override bool IsLastPage => true;
@@ -344,7 +344,7 @@ namespace ClientPlugins.Timelines.ExchangeCalendar.Wizard
 
     public override Task<bool> CanMoveToNextPage()
     {
-      return Task.Run<bool>((Func<bool>) (() => ((DispatcherObject) Application.Current).Dispatcher.Invoke<bool>((Func<bool>) (() =>
+      return Task.Run<bool>(() => Application.Current.Dispatcher.Invoke<bool>(() =>
       {
         int result;
         if (string.IsNullOrEmpty(this.UpdateInterval) || !int.TryParse(this.UpdateInterval, out result))
@@ -353,7 +353,7 @@ namespace ClientPlugins.Timelines.ExchangeCalendar.Wizard
           return true;
         this.ConnectionStatusVisible = !this.NoCalendarsSelectedMessageVisible;
         return false;
-      }))));
+      }));
     }
   }
 }
