@@ -34,65 +34,58 @@ namespace ClientPlugins.Timelines.OutlookCalendar
         {
           try
           {
-            outlook = (object) MarshalEx.GetActiveObject("Outlook.Application");
+            outlook = MarshalEx.GetActiveObject("Outlook.Application");
           }
           catch (FileNotFoundException ex)
           {
             if (!ex.Message.Contains("0002"))
               throw;
-            ApplicationLog.WriteError((Exception) ex);
-            outlook = (object) MarshalEx.GetActiveObject("Outlook.Application");
+            ApplicationLog.WriteError(ex);
+            outlook = MarshalEx.GetActiveObject("Outlook.Application");
           }
         }
         catch (COMException ex)
         {
-          ApplicationLog.WriteError((Exception) ex);
+          ApplicationLog.WriteError(ex);
           outlook = Activator.CreateInstance(Type.GetTypeFromProgID("Outlook.Application"));
         }
-        var session = outlook.GetType().InvokeMember("Session", BindingFlags.GetProperty, (Binder) null, outlook, new object[0]);
+        var session = outlook.GetType().InvokeMember("Session", BindingFlags.GetProperty, null, outlook, new object[0]);
         var activities = new List<Activity>();
         var outlookGroups = new OutlookGroups();
-        var mapiNamespace = outlook.GetType().InvokeMember("GetNamespace", BindingFlags.InvokeMethod, (Binder) null, outlook, new object[1] {
-          (object) "MAPI"
+        var mapiNamespace = outlook.GetType().InvokeMember("GetNamespace", BindingFlags.InvokeMethod, null, outlook, new object[1] {
+          "MAPI"
         });
         try
         {
-          var categories = (System.Collections.IEnumerable) mapiNamespace.GetType().InvokeMember("Categories", BindingFlags.GetProperty, (Binder) null, mapiNamespace, new object[0]);
+          var categories = (System.Collections.IEnumerable) mapiNamespace.GetType().InvokeMember("Categories", BindingFlags.GetProperty, null, mapiNamespace, new object[0]);
           foreach (var category in categories)
           {
             var newGroup = getNewGroup();
-            newGroup.DisplayName = category.GetType().InvokeMember("Name", BindingFlags.GetProperty, (Binder) null, category, new object[0]).ToString();
-            ((TimelineEntity) newGroup).SourceId = newGroup.DisplayName;
+            newGroup.DisplayName = category.GetType().InvokeMember("Name", BindingFlags.GetProperty, null, category, new object[0]).ToString();
+            newGroup.SourceId = newGroup.DisplayName;
             newGroup.DisplayKey = newGroup.DisplayName;
-            newGroup.Color = OutlookGroups.MapOutlookColorToColor((int) category.GetType().InvokeMember("Color", BindingFlags.GetProperty, (Binder) null, category, new object[0]));
+            newGroup.Color = OutlookGroups.MapOutlookColorToColor((int) category.GetType().InvokeMember("Color", BindingFlags.GetProperty, null, category, new object[0]));
             outlookGroups.Add(newGroup);
           }
-          Marshal.ReleaseComObject((object) categories);
+          Marshal.ReleaseComObject(categories);
         }
         catch (COMException)
         {
         }
-        var filter = string.Concat(new string[5]
-        {
-          "[Start] <= \"",
-          to.ToString("yyyy-MM-dd HH:mm"),
-          "\" AND [END] >= \"",
-          from.ToString("yyyy-MM-dd HH:mm"),
-          "\""
-        });
+        var filter = "[Start] <= \"" + to.ToString("yyyy-MM-dd HH:mm") + "\" AND [END] >= \"" + from.ToString("yyyy-MM-dd HH:mm") + "\"";
         foreach (var outlookCalendar in outlookCalendars)
         {
           object folder;
           if (outlookCalendar.OutlookCalendarId == null)
-            folder = InvokeMember(mapiNamespace, "GetDefaultFolder", BindingFlags.InvokeMethod, (object) 9);
+            folder = InvokeMember(mapiNamespace, "GetDefaultFolder", BindingFlags.InvokeMethod, 9);
           else
-            folder = InvokeMember(session, "GetFolderFromID", BindingFlags.InvokeMethod, (object) outlookCalendar.OutlookCalendarId);
+            folder = InvokeMember(session, "GetFolderFromID", BindingFlags.InvokeMethod, outlookCalendar.OutlookCalendarId);
           var items = InvokeMember(folder, "Items", BindingFlags.InvokeMethod, null);
           var calendarGroup = getNewGroup();
           calendarGroup.DisplayName = outlookCalendar.Name;
           calendarGroup.DisplayKey = calendarGroup.DisplayName;
           calendarGroup.Color = outlookCalendar.Color;
-          ((TimelineEntity) calendarGroup).SourceId = outlookCalendar.OutlookCalendarId;
+          calendarGroup.SourceId = outlookCalendar.OutlookCalendarId;
           outlookGroups.SetDefaultGroup(calendarGroup);
           InvokeMember(items, "Sort", BindingFlags.InvokeMethod, "[Start]", false);
           InvokeMember(items, "IncludeRecurrences", BindingFlags.SetProperty, true);
@@ -105,7 +98,7 @@ namespace ClientPlugins.Timelines.OutlookCalendar
             var end = (DateTime) InvokeMember(item, "End", BindingFlags.GetProperty, null);
             var isAllDayEvent = (bool) InvokeMember(item, "AllDayEvent", BindingFlags.GetProperty, null);
             var isInRange = isAllDayEvent
-              ? DateTimeHelper.FromUnshiftedDateTime(start) <= DayStartShiftAppSettingsExtensions.AsStartDate(from, dayStartShift)
+              ? DateTimeHelper.FromUnshiftedDateTime(start) <= from.AsStartDate(dayStartShift)
               : start <= to && end >= from && start < end;
             if (isInRange)
             {
@@ -115,7 +108,7 @@ namespace ClientPlugins.Timelines.OutlookCalendar
               var entryId = InvokeMember(item, "EntryID", BindingFlags.GetProperty, null).ToString();
               var itemCategories = InvokeMember(item, "Categories", BindingFlags.GetProperty, null).ToString();
               var newActivity = getNewActivity();
-              ((TimelineEntity) newActivity).SourceId = entryId;
+              newActivity.SourceId = entryId;
               string locationSuffix;
               if (!string.IsNullOrEmpty(location))
                 locationSuffix = " (at " + location + ")";
@@ -136,16 +129,15 @@ namespace ClientPlugins.Timelines.OutlookCalendar
                   subjectGroup.DisplayName = groupName;
                   subjectGroup.DisplayKey = subjectGroup.DisplayName;
                   subjectGroup.Color = RandomColorGenerator.GetRandomColor(groupName);
-                  ((TimelineEntity) subjectGroup).SourceId = groupName;
+                  subjectGroup.SourceId = groupName;
                   groupsBySubject.Add(groupName.ToLower(), subjectGroup);
                 }
                 newActivity.Group = groupsBySubject[groupName.ToLower()];
               }
               var description = !(string.IsNullOrEmpty(body) & string.IsNullOrEmpty(itemCategories)) ? (!string.IsNullOrEmpty(body) ? (!string.IsNullOrEmpty(itemCategories) ? "Notes:" + Environment.NewLine + body + Environment.NewLine + itemCategories : "Notes:" + Environment.NewLine + body) : itemCategories) : "";
               newActivity.TooltipDescription = description;
-              var details = description;
-              newActivity.DetailsDescription = ActivityReportActivityDisplayExtensions.GetPluginDetailsDescription(newActivity.DisplayName, details);
-              newActivity.TooltipDescription = ActivityReportActivityDisplayExtensions.GetPluginTooltipDescription(newActivity.DisplayName, details);
+              newActivity.DetailsDescription = newActivity.DisplayName.GetPluginDetailsDescription(description);
+              newActivity.TooltipDescription = newActivity.DisplayName.GetPluginTooltipDescription(description);
               if (isAllDayEvent)
               {
                 newActivity.StartTime = (DateTimeOffset) from;
@@ -183,11 +175,11 @@ namespace ClientPlugins.Timelines.OutlookCalendar
       try
       {
         var typeFromProgId = Type.GetTypeFromProgID("Outlook.Application");
-        if (typeFromProgId == (Type) null)
+        if (typeFromProgId == null)
           throw new InvalidOperationException("Microsoft Outlook is not installed.");
         outlook = Activator.CreateInstance(typeFromProgId);
-        var session = outlook.GetType().InvokeMember("Session", BindingFlags.GetProperty, (Binder) null, outlook, new object[0]);
-        var rootFolders = session.GetType().InvokeMember("Folders", BindingFlags.GetProperty, (Binder) null, session, new object[0]);
+        var session = outlook.GetType().InvokeMember("Session", BindingFlags.GetProperty, null, outlook, new object[0]);
+        var rootFolders = session.GetType().InvokeMember("Folders", BindingFlags.GetProperty, null, session, new object[0]);
         var folders = new List<OutlookCalendarFolder>();
         GetChildFolders(folders, "", rootFolders, 0);
         Marshal.ReleaseComObject(session);
@@ -212,18 +204,18 @@ namespace ClientPlugins.Timelines.OutlookCalendar
       {
         try
         {
-          var defaultItemType = Convert.ToInt32(folder.GetType().InvokeMember("DefaultItemType", BindingFlags.GetProperty, (Binder) null, folder, new object[0]));
-          var name = folder.GetType().InvokeMember("Name", BindingFlags.GetProperty, (Binder) null, folder, new object[0]);
+          var defaultItemType = Convert.ToInt32(folder.GetType().InvokeMember("DefaultItemType", BindingFlags.GetProperty, null, folder, new object[0]));
+          var name = folder.GetType().InvokeMember("Name", BindingFlags.GetProperty, null, folder, new object[0]);
           if (defaultItemType == 1)
           {
-            var entryId = folder.GetType().InvokeMember("EntryID", BindingFlags.GetProperty, (Binder) null, folder, new object[0]);
+            var entryId = folder.GetType().InvokeMember("EntryID", BindingFlags.GetProperty, null, folder, new object[0]);
             folders.Add(new OutlookCalendarFolder()
             {
               Name = string.IsNullOrEmpty(path) ? name.ToString() : path + "/" + name,
               Id = entryId.ToString()
             });
           }
-          var childFolders = folder.GetType().InvokeMember("Folders", BindingFlags.GetProperty, (Binder) null, folder, new object[0]);
+          var childFolders = folder.GetType().InvokeMember("Folders", BindingFlags.GetProperty, null, folder, new object[0]);
           if (defaultItemType == 1 || level <= 1)
             GetChildFolders(folders, string.IsNullOrEmpty(path) ? name.ToString() : path + "/" + name, childFolders, level + 1);
           Marshal.ReleaseComObject(childFolders);
@@ -242,7 +234,7 @@ namespace ClientPlugins.Timelines.OutlookCalendar
 
     private static object InvokeMember(object target, string name, BindingFlags invokeAttr, params object[] args)
     {
-      return target.GetType().InvokeMember(name, invokeAttr, (Binder) null, target, args);
+      return target.GetType().InvokeMember(name, invokeAttr, null, target, args);
     }
   }
 }
