@@ -37,8 +37,8 @@ namespace ClientPlugins.Timelines.GoogleCalendar
                     () => _timelineEntityFactory.Create<Group>(timeline),
                     () => _timelineEntityFactory.Create<Activity>(timeline),
                     ((GoogleCalendarTimeline) timeline).CalendarsToShow,
-                    WindowsDayStartShiftHelper.AsStartDateTime(i, (TimeSpan) dayStartShift),
-                    WindowsDayStartShiftHelper.AsEndDateTime(i, (TimeSpan) dayStartShift));
+                    WindowsDayStartShiftHelper.AsStartDateTime(i, dayStartShift),
+                    WindowsDayStartShiftHelper.AsEndDateTime(i, dayStartShift));
 
                 foreach (var @event in events.OrderByDescending(a => a.EndTime))
                 {
