@@ -42,8 +42,8 @@ namespace ClientPlugins.Timelines.ExchangeCalendar
             Func<Activity> createActivity = () => timelineEntityFactory.Create<Activity>(timeline);
 
             var dayStart = sourceTimelineProps.DayStartShiftProp();
-            var evenDatesProp = sourceTimelineProps.BooleanProp(AddExchangeCalendarSourceTimelineViewModel.INCLUDE_ALLEVENTS).Value;
-            var allDayDatesProp = sourceTimelineProps.BooleanProp(AddExchangeCalendarSourceTimelineViewModel.INCLUDE_ALLDAYEVENTS).Value;
+            var allEventsProp = sourceTimelineProps.BooleanProp(AddExchangeCalendarSourceTimelineViewModel.INCLUDE_ALLEVENTS).Value;
+            var allDayEventsProp = sourceTimelineProps.BooleanProp(AddExchangeCalendarSourceTimelineViewModel.INCLUDE_ALLDAYEVENTS).Value;
 
             var start = dayStart.NextStart(startDate);
             var end = dayStart.NextEnd(endDate);
@@ -52,7 +52,7 @@ namespace ClientPlugins.Timelines.ExchangeCalendar
 
             var calEvents = LoadExchangeCalendarEvents(appSession, timeline, ExchangeCalendarHelper.GetFullTimecellRange(dayStart, startDate, endDate));
             
-            if (evenDatesProp && !allDayDatesProp)
+            if (allEventsProp && !allDayEventsProp)
                 calEvents = calEvents.Where(c => !c.HasAllDayEvents);
             
             calEvents = calEvents.OrderByDescending(a => a.EndTime);

@@ -56,15 +56,15 @@ public static class ExchangeCalendarImporter
         DateTime to,
         TimeSpan dayStartShift,
         Office365TimeZone timezone,
-        bool isCalendarWomb)
+        bool noCalendarsSelected)
     {
-        var timel = TimeZoneInfo.FindSystemTimeZoneById(timezone.TimeZone);
+        var timeZoneInfo = TimeZoneInfo.FindSystemTimeZoneById(timezone.TimeZone);
 
         var activities = new List<Activity>();
 
         foreach (var calendar in calendars)
         {
-            var group = isCalendarWomb ? getNewGroup().SetDefaultDataForAll() : getNewGroup().SetDataForCalendar(calendar.Calendar.Name, calendar.Calendar.Color);
+            var group = noCalendarsSelected ? getNewGroup().SetDefaultDataForAll() : getNewGroup().SetDataForCalendar(calendar.Calendar.Name, calendar.Calendar.Color);
             var items = calendar.Items;
 
             for (var index = 0; index < items.Length; index++)
@@ -79,7 +79,7 @@ public static class ExchangeCalendarImporter
                     }
                 }
 
-                var times = CalendarItemService.GetTimes(calendarItem, timel, from.GetShiftedTime(dayStartShift), to.GetShiftedTime(dayStartShift));
+                var times = CalendarItemService.GetTimes(calendarItem, timeZoneInfo, from.GetShiftedTime(dayStartShift), to.GetShiftedTime(dayStartShift));
 
                 if (!calendarItem.IsAllDay)
                 {

@@ -39,7 +39,7 @@ public class ExchangeCalendarService
 
     private static IEnumerable<CalendarItemType> GetEventsInternal(ExchangeServicePortTypeClient service, CalendarViewType calendarView)
     {
-        var sampleItemsRequest = new FindItemType()
+        var findItemRequest = new FindItemType()
         {
             ParentFolderIds = new DistinguishedFolderIdType[]
                                       {
@@ -53,11 +53,11 @@ public class ExchangeCalendarService
             }
         };
 
-        sampleItemsRequest.Item = calendarView;
+        findItemRequest.Item = calendarView;
 
         // send the request to find the items
         FindItemResponse findItemResponse = service.FindItem(new FindItemRequest(null,null, null, null,
-            DateTimePrecisionType.Seconds, null, sampleItemsRequest));
+            DateTimePrecisionType.Seconds, null, findItemRequest));
 
         var responseMessage = (FindItemResponseMessageType)findItemResponse.FindItemResponse1.ResponseMessages.Items[0];
         if (responseMessage.ResponseClass != ResponseClassType.Success)
