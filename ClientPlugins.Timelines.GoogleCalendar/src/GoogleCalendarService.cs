@@ -66,7 +66,7 @@ namespace ClientPlugins.Timelines.GoogleCalendar
         {
             var calendarService = await this.GetApiService(timelineKey).ConfigureAwait(false);
             var list = await ManicTime.GoogleCalendar.GoogleApiService.GetCalendarListAsync(calendarService);
-            return list.Items.Select(this.GoogleCalendarListItem).ToArray();
+            return list.Items.Select(this.CreateGoogleCalendarListItem).ToArray();
         }
 
         private async Task EnsureColorsLoaded(string timelineKey)
@@ -94,7 +94,7 @@ namespace ClientPlugins.Timelines.GoogleCalendar
             return calendarService;
         }
 
-        private GoogleCalendarListItem GoogleCalendarListItem(Google.Apis.Calendar.v3.Data.CalendarListEntry item)
+        private GoogleCalendarListItem CreateGoogleCalendarListItem(Google.Apis.Calendar.v3.Data.CalendarListEntry item)
         {
             return new GoogleCalendarListItem
             {

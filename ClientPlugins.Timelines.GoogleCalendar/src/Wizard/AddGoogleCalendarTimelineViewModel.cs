@@ -24,7 +24,7 @@ namespace ClientPlugins.Timelines.GoogleCalendar.Wizard
 		private bool connectionStatusVisible;
 		private Exception error;
 		private GoogleCalendarListItem[] calendarList;
-		private bool hasCalendarList;
+		private bool calendarListVisible;
 		private string connectionErrorHelpTopic;
 		private Google.Apis.Auth.OAuth2.UserCredential googleCredential;
 		private CancellationTokenSource connectionCancelToken;
@@ -95,14 +95,14 @@ namespace ClientPlugins.Timelines.GoogleCalendar.Wizard
 
 		public bool CalendarListVisible
 		{
-			get { return hasCalendarList; }
+			get { return calendarListVisible; }
 			set
 			{
-				if (hasCalendarList == value)
+				if (calendarListVisible == value)
 				{
 					return;
 				}
-				hasCalendarList = value;
+				calendarListVisible = value;
 				OnPropertyChanged(nameof(CalendarListVisible));
 			}
 		}
