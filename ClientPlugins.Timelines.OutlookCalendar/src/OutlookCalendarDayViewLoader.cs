@@ -31,12 +31,12 @@ namespace ClientPlugins.Timelines.OutlookCalendar
             {
                 try
                 {
-                    foreach (var otherTimeline in timelinesWithTimestamps.Keys)
+                    foreach (var timeline in timelinesWithTimestamps.Keys)
                     {
                         try
                         {
-                            var olCalTimeline = (OutlookCalendarTimeline)otherTimeline;
-                            onLoadComplete(new[] { otherTimeline }.ToDictionary(a => a,
+                            var olCalTimeline = (OutlookCalendarTimeline)timeline;
+                            onLoadComplete(new[] { timeline }.ToDictionary(a => a,
                                 _ => new DayViewLoadResult(OutlookCalendarImporter.GetEvents(
                                     olCalTimeline.OutlookCalendars, olCalTimeline.UseCategories,
                                     () => _timelineEntityFactory.Create<Finkit.ManicTime.Plugins.Groups.Group>(olCalTimeline),
@@ -48,7 +48,7 @@ namespace ClientPlugins.Timelines.OutlookCalendar
                         {
                             ApplicationLog.WriteError(exception);
                             onLoadComplete(
-                                new[] { otherTimeline }.ToDictionary(a => a,
+                                new[] { timeline }.ToDictionary(a => a,
                                     _ => (DayViewLoadResult)null), exception);
                         }
                     }

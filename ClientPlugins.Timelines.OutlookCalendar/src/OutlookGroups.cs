@@ -87,8 +87,8 @@ namespace ClientPlugins.Timelines.OutlookCalendar
         throw new Exception("Default group is not set.");
       if (string.IsNullOrEmpty(categories))
         return DefaultGroup;
-      var str = categories.Split(';').First().Trim();
-      return this.FirstOrDefault(p => p.DisplayName == str) ?? DefaultGroup;
+      var firstCategory = categories.Split(';').First().Trim();
+      return this.FirstOrDefault(p => p.DisplayName == firstCategory) ?? DefaultGroup;
     }
   }
 }
