@@ -22,7 +22,7 @@ public class CustomTitlePlugin : IDisposable
 
         var appSettingsSnapshot = appSettings.GetSnapshot();
         MoveTrackRecentAppsFlagFile(Path.Combine(appSettingsSnapshot.DataDir(), "track.recent.apps.flag"), _customTitleRetreiver.GetLocalRulesFilePath());
-        MoveSampleRulesFile(_customTitleRetreiver.GetLocalRulesFilePath());
+        CreateSampleRulesFile(_customTitleRetreiver.GetLocalRulesFilePath());
 
         _appSettingsSnapshotChangeSubscription = appSettings.SafeSubscribe(UpdateJumpListRetrieverEnabledState);
         UpdateJumpListRetrieverEnabledState(appSettingsSnapshot);
@@ -78,7 +78,7 @@ public class CustomTitlePlugin : IDisposable
     /// <summary>
     /// Если файла правил нет, создаём его с примером содержимого.
     /// </summary>
-    private void MoveSampleRulesFile(string destinationRulesPath)
+    private void CreateSampleRulesFile(string destinationRulesPath)
     {
         try
         {
