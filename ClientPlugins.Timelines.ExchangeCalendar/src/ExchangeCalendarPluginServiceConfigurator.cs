@@ -14,6 +14,6 @@ public class ExchangeCalendarPluginServiceConfigurator : IServiceConfigurator
         services.AddSingleton<Office365CalendarService>();
         services.AddSingleton<ManicTime.Office365Calendar.DataAccessApi>();
 
-        services.AddTransient<ClientPlugins.Timelines.ExchangeCalendar.Wizard.AddExchangeCalendarSourceTimelineViewModel>();
+        services.AddTransient<Wizard.AddExchangeCalendarSourceTimelineViewModel>();
     }
 }

@@ -243,7 +243,7 @@ namespace ClientPlugins.Timelines.ExchangeCalendar.Wizard
         ApplicationLog.WriteError(ex);
         this.ConnectionStatusVisible = true;
         this.CalendarListVisible = false;
-        Application.Current.Dispatcher.Invoke<bool>(this.TestConnectionCommandCanExecute);
+        Application.Current.Dispatcher.Invoke(this.TestConnectionCommandCanExecute);
         this.IsAuthSuccess = false;
       }
       finally
@@ -259,9 +259,9 @@ namespace ClientPlugins.Timelines.ExchangeCalendar.Wizard
       ExchangeCalendarTimeline timeline = (ExchangeCalendarTimeline) this.State.EditedTimeline;
       this.CalendarList = await this.calendarGetter.GetCalendarViewModelItems();
       if (timeline != null && timeline.SelectedCalendars != null)
-        this.CalendarList.Each<Office365CalendarViewModelItem>(x =>
+        this.CalendarList.Each(x =>
         {
-          if (timeline.SelectedCalendars.Contains<string>(x.Id))
+          if (timeline.SelectedCalendars.Contains(x.Id))
             x.IsChecked = true;
         });
       this.CalendarListVisible = true;
@@ -295,17 +295,17 @@ namespace ClientPlugins.Timelines.ExchangeCalendar.Wizard
         editedTimeline.AccessToken = this.office365Credentials.AccessToken;
         editedTimeline.ValidUntilUtc = SharedDateTimeHelper.FormatIso8601(this.office365Credentials.ValidUntilUtc);
         if (this.office365Credentials.SerializedTokenCache != null)
-          editedTimeline.SerializedTokenCache = this.office365Credentials.SerializedTokenCache.Select<byte, int>(a => a).ToArray<int>();
+          editedTimeline.SerializedTokenCache = this.office365Credentials.SerializedTokenCache.Select(a => (int) a).ToArray();
         editedTimeline.SourceAddress = "";
-        Office365CalendarViewModelItem[] cal = this.CalendarList.Where<Office365CalendarViewModelItem>(a => a.IsChecked).ToArray<Office365CalendarViewModelItem>();
-        if (!cal.Any<Office365CalendarViewModelItem>())
+        Office365CalendarViewModelItem[] cal = this.CalendarList.Where(a => a.IsChecked).ToArray();
+        if (!cal.Any())
         {
           this.NoCalendarsSelectedMessageVisible = true;
           ViewHelper.ShowMessage(Application.Current.MainWindow, Translation.Current["You need to select at least one calendar!"], Translation.Current["Timelines"], MessageButtons.Ok);
           return false;
         }
         this.NoCalendarsSelectedMessageVisible = false;
-        editedTimeline.SelectedCalendars = cal.Select<Office365CalendarViewModelItem, string>(a => a.Id).ToArray<string>();
+        editedTimeline.SelectedCalendars = cal.Select(a => a.Id).ToArray();
         if (this.State.EditedTimeline != null)
           this.State.UpdateTimeline(editedTimeline);
         else
@@ -344,7 +344,7 @@ namespace ClientPlugins.Timelines.ExchangeCalendar.Wizard
 
     public override Task<bool> CanMoveToNextPage()
     {
-      return Task.Run<bool>(() => Application.Current.Dispatcher.Invoke<bool>(() =>
+      return Task.Run(() => Application.Current.Dispatcher.Invoke(() =>
       {
         int result;
         if (string.IsNullOrEmpty(this.UpdateInterval) || !int.TryParse(this.UpdateInterval, out result))
