@@ -47,7 +47,7 @@ namespace ClientPlugins.Timelines.ExchangeCalendar
                         
                        
 
-                        var timecellsRange = new Range<DateTimeOffset>((DateTimeOffset) fromLocalTime, (DateTimeOffset) toLocalTime);
+                        var timecellsRange = new Range<DateTimeOffset>(fromLocalTime, toLocalTime);
                         var calEvents = LoadExchangeCalendarEvents(appSession, timeline, timecellsRange);
                         if (calEvents.Any())
                         {

@@ -140,14 +140,14 @@ namespace ClientPlugins.Timelines.OutlookCalendar
               newActivity.TooltipDescription = newActivity.DisplayName.GetPluginTooltipDescription(description);
               if (isAllDayEvent)
               {
-                newActivity.StartTime = (DateTimeOffset) from;
-                newActivity.EndTime = (DateTimeOffset) to;
+                newActivity.StartTime = from;
+                newActivity.EndTime = to;
                 newActivity.IsActive = false;
               }
               else
               {
-                newActivity.StartTime = from > start ? (DateTimeOffset) from : (DateTimeOffset) start;
-                newActivity.EndTime = to < end ? (DateTimeOffset) to : (DateTimeOffset) end;
+                newActivity.StartTime = from > start ? from : start;
+                newActivity.EndTime = to < end ? to : end;
               }
               activities.Add(newActivity);
             }
